@@ -11,6 +11,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
+using RalvaNo.ApiClient;
 using RalvaNo.Core.Services;
 using RalvaNo.UI;
 using RalvaNo.UI.ViewModels;
@@ -119,7 +120,7 @@ namespace RalvaNo.AutoCAD
 
                 switch (status.Phase)
                 {
-                    case AppUpdatePhase.HasUpdate:
+                    case AppUpdatePhase.Available:
                         // Release is asserted non-null here and for Ready; if it is null, the
                         // exception is reported by the catch below.
                         editor.WriteMessage($"\nVersion {status.Release!.Version} is available. Type RALVANO and click Update.\n");

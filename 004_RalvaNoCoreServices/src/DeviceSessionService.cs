@@ -13,7 +13,7 @@ namespace RalvaNo.Core.Services
     /// the computer is not counted. <see cref="StartAsync"/> is safe to call more than once;
     /// it only opens a session when none is open.
     /// </summary>
-    public sealed class DeviceSessionService : IDeviceSessionService, IDisposable
+    public sealed class DeviceSessionService : IDeviceSessionService, IUsageTrackingService, IDisposable
     {
         private readonly ICatalogApiClient _api;
         private readonly RalvaNoSession _session;

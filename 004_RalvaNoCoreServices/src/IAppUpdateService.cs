@@ -1,8 +1,39 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace RalvaNo.Core.Services
 {
+    /// <summary>
+    /// The add-in's self-update: checks the manifest, downloads the installer, and starts it
+    /// when the host closes.
+    /// </summary>
+    public interface IAppUpdateService
+    {
+        string CurrentVersion { get; }
+        AppUpdateStatus Status { get; }
+        bool AutoInstall { get; set; }
+        string UpdatedFrom { get; }
+        void AcknowledgeUpdated();
+        Task<AppUpdateStatus> CheckAsync(bool force = false, CancellationToken ct = default);
+        Task<AppUpdateStatus> DownloadAsync(IProgress<double> progress = null, CancellationToken ct = default);
+        bool LaunchPendingInstaller();
+    }
+
+    /// <summary>
+    /// Unknown comes first, so a new <see cref="AppUpdateStatus"/> means "never checked".
+    /// </summary>
+    public enum AppUpdatePhase
+    {
+        Unknown,
+        UpToDate,
+        Available,
+        Downloading,
+        Ready,
+        Disabled,
+    }
+
     /// <summary>
     /// One published build, as the updates server describes it.
     /// </summary>

@@ -1,9 +1,36 @@
 using System;
+using System.Threading;
+using System.Threading.Tasks;
 using RalvaNo.ApiClient;
 using RalvaNo.Models;
 
 namespace RalvaNo.Core.Services
 {
+    /// <summary>
+    /// Signs in with a licence key, keeps the licence state, and tells listeners when it changes.
+    /// </summary>
+    public interface ILicenseService
+    {
+        LicenseState Current { get; }
+        event EventHandler<LicenseState>? StateChanged;
+        Task<LoginResult> LoginAsync(string licenseKey, CancellationToken ct = default);
+        Task LogoutAsync(CancellationToken ct = default);
+        Task<LicenseState> RefreshAsync(CancellationToken ct = default);
+    }
+
+    public enum LicenseStatus
+    {
+        Unknown,
+        Active,
+        Offline,
+        Invalid,
+        Expired,
+        PastDue,
+        Blocked,
+        SeatLimit,
+        NotEntitled,
+    }
+
     /// <summary>
     /// Whether the user is signed in, and which licence applies.
     /// </summary>
