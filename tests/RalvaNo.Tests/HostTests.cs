@@ -119,8 +119,7 @@ namespace RalvaNo.Tests
 
             Assert.Null(new DpapiLicenseStore(Path.Combine(_host.Data, "RalvaNo", "license.bin")).Load());
             Assert.False(RalvaNoHost.Services.License.Current.IsLicensed);
-            var advice = LicenseMessages.Describe("missing_license");
-            Assert.Equal(advice.Headline + " " + advice.WhatToDo, PaletteHost.ViewModel.StatusMessage);
+            Assert.Equal(TestLibrary.Sentence("missing_license"), PaletteHost.ViewModel.StatusMessage);
         }
 
         [Fact]

@@ -33,12 +33,6 @@ namespace RalvaNo.Tests
             return palette;
         }
 
-        private static string Sentence(string code)
-        {
-            var advice = LicenseMessages.Describe(code);
-            return advice.Headline + " " + advice.WhatToDo;
-        }
-
         [Fact]
         public async Task A_licensed_first_open_loads_the_tree_the_assets_and_the_update_checks()
         {
@@ -61,7 +55,7 @@ namespace RalvaNo.Tests
             await palette.InitializeAsync();
 
             Assert.False(palette.IsLicensed);
-            Assert.Equal(Sentence("missing_license"), palette.StatusMessage);
+            Assert.Equal(TestLibrary.Sentence("missing_license"), palette.StatusMessage);
             Assert.Empty(palette.Categories);
             Assert.Empty(_server.Requests);
         }
@@ -77,7 +71,7 @@ namespace RalvaNo.Tests
             Assert.False(palette.IsLicensed);
             Assert.Empty(palette.Categories);
             Assert.Empty(palette.Assets);
-            Assert.Equal(Sentence("license_expired"), palette.StatusMessage);
+            Assert.Equal(TestLibrary.Sentence("license_expired"), palette.StatusMessage);
         }
 
         [Fact]
@@ -92,7 +86,7 @@ namespace RalvaNo.Tests
             palette.LicenseKey = TestLibrary.Key;
             await palette.LoginCommand.ExecuteAsync();
 
-            Assert.Equal(Sentence("license_not_found"), refused);
+            Assert.Equal(TestLibrary.Sentence("license_not_found"), refused);
             Assert.False(storedRefused);
             Assert.True(palette.IsLicensed);
             Assert.Equal(4, palette.Categories.Count);
@@ -183,7 +177,7 @@ namespace RalvaNo.Tests
             Assert.Empty(palette.Assets);
             Assert.Null(palette.SelectedAsset);
             Assert.False(palette.InsertCommand.CanExecute(null));
-            Assert.Equal(Sentence("missing_license"), palette.StatusMessage);
+            Assert.Equal(TestLibrary.Sentence("missing_license"), palette.StatusMessage);
             Assert.Null(new DpapiLicenseStore(Path.Combine(_folder, "license.bin")).Load());
         }
 

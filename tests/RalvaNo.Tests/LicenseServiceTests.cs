@@ -17,12 +17,6 @@ namespace RalvaNo.Tests
         private LicenseService Service(string baseUrl) =>
             new LicenseService(new CatalogApiClient(new RalvaNoApiOptions { BaseUrl = baseUrl }), _session, _store);
 
-        private static string Sentence(string code)
-        {
-            var advice = LicenseMessages.Describe(code);
-            return advice.Headline + " " + advice.WhatToDo;
-        }
-
         [Fact]
         public async Task A_key_the_catalogue_accepts_signs_in_and_is_stored()
         {
@@ -47,7 +41,7 @@ namespace RalvaNo.Tests
 
             Assert.False(result.Success);
             Assert.Equal("license_not_found", result.ErrorCode);
-            Assert.Equal(Sentence("license_not_found"), result.Message);
+            Assert.Equal(TestLibrary.Sentence("license_not_found"), result.Message);
             Assert.Equal(LicenseStatus.Invalid, license.Current.Status);
             Assert.False(_session.HasLicense);
             Assert.Null(_store.Load());
@@ -82,7 +76,7 @@ namespace RalvaNo.Tests
 
             Assert.False(expired.IsLicensed);
             Assert.Equal(LicenseStatus.Expired, expired.Status);
-            Assert.Equal(Sentence("license_expired"), expired.Message);
+            Assert.Equal(TestLibrary.Sentence("license_expired"), expired.Message);
             Assert.True(offline.IsLicensed);
             Assert.Equal(LicenseStatus.Offline, offline.Status);
             Assert.Equal("CAD-GOOD", _session.LicenseKey);

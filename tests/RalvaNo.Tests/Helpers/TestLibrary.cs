@@ -39,6 +39,13 @@ namespace RalvaNo.Tests.Helpers
             return server;
         }
 
+        /// <summary>The sentence LicenseMessages gives a licence code, as the palette shows it.</summary>
+        public static string Sentence(string code)
+        {
+            var advice = LicenseMessages.Describe(code);
+            return advice.Headline + " " + advice.WhatToDo;
+        }
+
         /// <summary>
         /// The services the plug-in composes, on the real classes, with every file in folder and
         /// the licence key storedKey already stored.
