@@ -36,17 +36,21 @@ namespace RalvaNo.Tests
         {
             _server.Json("POST /license-device", "{\"activated\":true,\"device_id\":\"d1\",\"devices_used\":1,\"max_devices\":3}");
 
+            // StartAsync and StopAsync wait for the gate, so each lets the run the licence event
+            // started finish first.
             await _license.LoginAsync("CAD-KEY");
-            await Temp.Eventually(() => _server.To("POST /usage-session").Count == 1);
+            await _devices.StartAsync();
             var activation = _devices.Activation;
             await _license.LogoutAsync();
+            await _devices.StopAsync();
             await _license.LoginAsync("CAD-KEY");
-            await Temp.Eventually(() => _server.To("POST /usage-session").Count == 2);
+            await _devices.StartAsync();
 
             Assert.Equal("d1", activation!.DeviceId);
             Assert.Equal(3, activation.MaxDevices);
             Assert.Equal("{\"action\":\"activate\",\"label\":\"DESK-1\",\"os\":\"Windows 11\"}", _server.To("POST /license-device")[0].Text);
             Assert.Equal(2, _server.To("POST /license-device").Count);
+            Assert.Equal(2, _server.To("POST /usage-session").Count);
             Assert.All(_server.To("POST /usage-session"), r => Assert.Equal("{\"action\":\"start\"}", r.Text));
         }
 
@@ -56,10 +60,13 @@ namespace RalvaNo.Tests
             _server.Json("POST /license-device", "{\"error\":\"device_limit_reached\",\"message\":\"All seats taken.\"}", 403);
 
             await _license.LoginAsync("CAD-KEY");
-            await Temp.Eventually(() => _server.To("POST /usage-session").Count == 1);
+            await _devices.StartAsync();
 
             Assert.Equal("device_limit_reached", _devices.ActivationError);
             Assert.Null(_devices.Activation);
+            // A refused seat is not kept, so the sign-in's start and this one each ask for it.
+            Assert.Equal(2, _server.To("POST /license-device").Count);
+            Assert.Single(_server.To("POST /usage-session"));
         }
     }
 }
