@@ -3,6 +3,10 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 
+// Mono makes the user's ProtectedData key pair on the first Protect; test classes run in
+// parallel would make it at once and can leave it broken, so they run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RalvaNo.Tests.Helpers
 {
     public static class Temp
