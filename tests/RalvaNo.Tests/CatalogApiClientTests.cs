@@ -63,7 +63,7 @@ namespace RalvaNo.Tests
             using var server = new CatalogServer();
             server.Json("GET /catalog-assets",
                 "{\"paging\":{\"limit\":60,\"offset\":0,\"count\":1},\"assets\":[{\"id\":\"a1\",\"name\":\"Door\",\"access_tier\":\"pro\"," +
-                "\"default_format\":{\"id\":\"f1\",\"file_extension\":\"dwg\"}}]}");
+                "\"default_format\":{\"id\":\"f1\",\"file_extension\":\"dwg\",\"insertion_metadata\":{\"scale\":12,\"angle\":12.5}}}]}");
 
             var result = await Client(server).ListAssetsAsync(new RalvaNoSession(),
                 new AssetQuery { CategoryId = "c 1", Query = "  ", Catalog = "" });
@@ -72,6 +72,8 @@ namespace RalvaNo.Tests
             var asset = Assert.Single(result.Assets);
             Assert.Equal("pro", asset.AccessTier);
             Assert.Equal("DWG_BLOCK", asset.DefaultFormat!.FormatType);
+            Assert.Equal(12L, asset.DefaultFormat.InsertionMetadata!["scale"]);
+            Assert.Equal(12.5d, asset.DefaultFormat.InsertionMetadata["angle"]);
             Assert.Equal(1, result.Count);
         }
     }
