@@ -67,7 +67,7 @@ public sealed class JsonFavoritesService : IFavoritesService
             // A JSON "null" literal deserializes to null and is treated as empty.
             return JsonSerializer.Deserialize<List<string>>(File.ReadAllText(_file)) ?? new List<string>();
         }
-        catch { return new List<string>(); } // corrupt file degrades to empty, never throws
+        catch (JsonException) { return new List<string>(); } // corrupt file degrades to empty; an unreadable one throws
     }
 
     private void Write(List<string> list) => File.WriteAllText(_file, JsonSerializer.Serialize(list));
@@ -125,7 +125,7 @@ public sealed class JsonRecentAssetsService : IRecentAssetsService
             if (!File.Exists(_file)) return new List<string>();
             return JsonSerializer.Deserialize<List<string>>(File.ReadAllText(_file)) ?? new List<string>();
         }
-        catch { return new List<string>(); }
+        catch (JsonException) { return new List<string>(); }
     }
 
     private void Write(List<string> list) => File.WriteAllText(_file, JsonSerializer.Serialize(list));

@@ -55,6 +55,26 @@ namespace RalvaNo.Tests
             Assert.Empty(await new JsonRecentAssetsService(_paths).GetIdsAsync());
         }
 
+        [Fact]
+        public async Task A_file_that_cant_be_read_is_not_overwritten()
+        {
+            var favorites = new JsonFavoritesService(_paths);
+            var recent = new JsonRecentAssetsService(_paths);
+            await favorites.AddAsync("a");
+            await recent.RecordAsync("a");
+
+            // Held open by another reader that lets others write to the files but not read them.
+            using (new FileStream(_paths.FavoritesFile, FileMode.Open, FileAccess.Read, FileShare.Write))
+            using (new FileStream(_paths.RecentFile, FileMode.Open, FileAccess.Read, FileShare.Write))
+            {
+                await Assert.ThrowsAnyAsync<IOException>(() => favorites.AddAsync("b"));
+                await Assert.ThrowsAnyAsync<IOException>(() => recent.RecordAsync("b"));
+            }
+
+            Assert.Equal(new[] { "a" }, await favorites.GetIdsAsync());
+            Assert.Equal(new[] { "a" }, await recent.GetIdsAsync());
+        }
+
         [Theory]
         [InlineData("missing_license", LicenseStatus.Unknown, false, false, true)]
         [InlineData("license_wrong_product", LicenseStatus.Invalid, false, false, true)]
