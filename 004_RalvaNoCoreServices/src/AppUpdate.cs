@@ -198,6 +198,8 @@ namespace RalvaNo.Core.Services
             {
                 lock (_gate)
                 {
+                    // A download started meanwhile keeps its status.
+                    if (_status.Phase == AppUpdatePhase.Downloading) return _status;
                     _status = new AppUpdateStatus
                     {
                         Phase = _status.Phase == AppUpdatePhase.Ready || _status.Phase == AppUpdatePhase.Available
@@ -213,6 +215,7 @@ namespace RalvaNo.Core.Services
             {
                 // The timestamp is set only on success, so failures retry on the next call.
                 _lastCheck = DateTimeOffset.UtcNow;
+                if (_status.Phase == AppUpdatePhase.Downloading) return _status;
                 _status = Evaluate(release);
                 return _status;
             }

@@ -30,9 +30,9 @@ namespace RalvaNo.Core.Services
             {
                 List<AssetCategory> tree = await _api.GetCategoryTreeAsync(_session, ct).ConfigureAwait(false);
                 _memo = tree;
-                // A failure to save the cache lands in the catch below and falls back to the
-                // cache, although the live tree was already stored in _memo.
-                await _cache.SaveCategoryTreeAsync(tree, ct).ConfigureAwait(false);
+                // A failure to save the cache keeps the live tree; the cache only serves offline.
+                try { await _cache.SaveCategoryTreeAsync(tree, ct).ConfigureAwait(false); }
+                catch { }
                 return tree;
             }
             catch

@@ -32,6 +32,8 @@ namespace RalvaNo.Core.Services
         /// </summary>
         private bool _bound;
         private bool _disposed;
+        /// <summary>The stop a sign-out started; a later start waits for it.</summary>
+        private Task _stopping = Task.CompletedTask;
 
         public DeviceSessionService(ICatalogApiClient api, RalvaNoSession session,
             ILicenseService license, string label, string os)
@@ -54,6 +56,7 @@ namespace RalvaNo.Core.Services
         {
             // Checked before waiting so a disposed gate is not awaited.
             if (_disposed || !_session.HasLicense) return;
+            await _stopping.ConfigureAwait(false);
             await _gate.WaitAsync(ct).ConfigureAwait(false);
             try
             {
@@ -180,9 +183,9 @@ namespace RalvaNo.Core.Services
             {
                 // A different account may be signing in next; the seat check needs to run again.
                 _bound = false;
-                // Runs without awaiting, so a StartAsync from a quick re-sign-in may take the gate
-                // first.
-                _ = StopAsync();
+                // Runs without awaiting; a StartAsync from a quick re-sign-in waits for it, so it
+                // never finds the old session.
+                _stopping = StopAsync();
             }
         }
 
@@ -198,9 +201,9 @@ namespace RalvaNo.Core.Services
             _disposed = true;
             _license.StateChanged -= OnLicenseStateChanged;
             StopHeartbeat();
-            // Disposing the gate while a beat still holds it would make its Release throw; that
-            // beat's timer is stopped just before.
-            _gate.Dispose();
+            // Disposed only when free: a beat or start still holding the gate releases it later,
+            // and a disposed gate's Release would throw.
+            if (_gate.Wait(0)) _gate.Dispose();
         }
     }
 }
