@@ -191,7 +191,7 @@ namespace RalvaNo.ApiClient
             var r = await SendAsync<WikiDetailResponse>(HttpMethod.Get, "wiki/" + Uri.EscapeDataString(idOrSlug), s, null, ct).ConfigureAwait(false);
             // A null page yields an empty WikiPage instead of null, so callers never null-check
             // the result.
-            return (r.Page != null ? Mappers.ToModel(r.Page) : null) ?? new WikiPage();
+            return r.Page != null ? Mappers.ToModel(r.Page) : new WikiPage();
         }
 
         public async Task<string> SubmitWikiAsync(RalvaNoSession s, string discipline, string title, string summary, string body, CancellationToken ct = default)
@@ -216,7 +216,7 @@ namespace RalvaNo.ApiClient
             req.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/png");
             using var resp = await _http.SendAsync(req, ct).ConfigureAwait(false);
             // An empty success body is accepted here, since nothing is deserialized on success.
-            if (!resp.IsSuccessStatusCode) { int code = (int)resp.StatusCode; string raw = await resp.Content.ReadAsStringAsync().ConfigureAwait(false); throw ToException(code, raw); }
+            if (!resp.IsSuccessStatusCode) throw ToException((int)resp.StatusCode, await resp.Content.ReadAsStringAsync().ConfigureAwait(false));
         }
 
         public async Task<WikiEditResult> EditWikiAsync(RalvaNoSession s, string id, string title, string summary, string body, string note, CancellationToken ct = default)

@@ -418,8 +418,8 @@ internal static class Mappers
         JsonValueKind.True => true,
         JsonValueKind.False => false,
         JsonValueKind.Null => null,
-        JsonValueKind.Array => (object)e.EnumerateArray().Select(Unwrap).ToList(),
-        JsonValueKind.Object => (object)e.EnumerateObject()
+        JsonValueKind.Array => e.EnumerateArray().Select(Unwrap).ToList(),
+        JsonValueKind.Object => e.EnumerateObject()
             .Aggregate(new Dictionary<string, object?>(), (d, p) => { d[p.Name] = Unwrap(p.Value); return d; }),
         _ => e.ToString(),
     };

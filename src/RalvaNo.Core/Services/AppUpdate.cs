@@ -38,10 +38,9 @@ namespace RalvaNo.Core.Services
                 Assembly a = typeof(AppVersionInfo).Assembly;
                 string info = Clean(a.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                     ?.InformationalVersion);
-                Version unused;
                 // The informational version is returned cleaned, not re-formatted, so "2.5.1+abc"
                 // shows as "2.5.1".
-                if (info.Length > 0 && TryParse(info, out unused)) return info;
+                if (info.Length > 0 && TryParse(info, out _)) return info;
 
                 Version file;
                 if (TryParse(a.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version, out file))
@@ -372,10 +371,9 @@ namespace RalvaNo.Core.Services
                     using (HttpResponseMessage res = await _http.GetAsync(release.Url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
                     {
                         res.EnsureSuccessStatusCode();
-                        long? contentLength = res.Content.Headers.ContentLength;
                         // Content-Length wins over the manifest size; with neither, progress is
                         // never reported.
-                        long total = contentLength.HasValue ? contentLength.GetValueOrDefault() : release.Size;
+                        long total = res.Content.Headers.ContentLength ?? release.Size;
                         using (Stream input = await res.Content.ReadAsStreamAsync().ConfigureAwait(false))
                         using (FileStream output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
                         using (SHA256 sha256 = SHA256.Create())
